@@ -872,8 +872,8 @@ namespace MapWarp
             }
 
             // Fall back to the direct parent's name.
-            Transform parent = pin.transform.parent;
-            return parent != null ? parent.name : pin.gameObject.name;
+            Transform directParent = pin.transform.parent;
+            return directParent != null ? directParent.name : pin.gameObject.name;
         }
 
         /// <summary>
