@@ -37,16 +37,20 @@ public sealed class Host
     }
 
     /// <summary>
-    /// Runs one command; a line that is blank or starts with # is skipped.
+    /// Runs one command; a blank line is skipped, and one that starts with # is only printed.
     /// </summary>
     public void Run(string line)
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (words.Length == 0 || words[0].StartsWith("#"))
+        if (words.Length == 0)
         {
             return;
         }
-        Console.WriteLine("> " + line.Trim());
+        Console.WriteLine((words[0].StartsWith("#") ? "" : "> ") + line.Trim());
+        if (words[0].StartsWith("#"))
+        {
+            return;
+        }
         switch (words[0])
         {
             case "bench":

@@ -184,6 +184,8 @@ namespace MapWarp.Tests
             Assert.False(game.World.Game.IsGamePaused());
             Assert.Equal(("Caves_04", "RestBench"), (SceneManager.GetActiveScene().name, game.Player.respawnMarkerName));
             Assert.Contains("Warp lock released after arrival at Caves_04/RestBench.", game.Log);
+            Assert.True(WarpService.Warp(caves));
+            game.Run("wait 1");
         }
 
         [Fact]

@@ -57,6 +57,7 @@ public class GameManager : MonoBehaviour
     public PlayMakerFSM inventoryFSM;
     public int profileID = 1;
     public GameState GameState { get; private set; } = GameState.MAIN_MENU;
+    private bool _paused;
     /// <summary>
     /// Each scene's root object, holding its benches; only the loaded scene's root is active.
     /// </summary>
@@ -70,18 +71,18 @@ public class GameManager : MonoBehaviour
 
     public bool IsGamePaused()
     {
-        return GameState == GameState.PAUSED;
+        return _paused;
     }
 
     /// <summary>
-    /// Pauses a running game, showing the pause menu, or resumes a paused one.
+    /// Pauses the game, showing the pause menu, or resumes it. A pause outlasts a load.
     /// </summary>
     public IEnumerator PauseGameToggle(bool playerInitiated)
     {
-        bool pause = !IsGamePaused();
-        GameState = pause ? GameState.PAUSED : GameState.PLAYING;
-        UIManager.instance.uiState = pause ? UIState.PAUSED : UIState.PLAYING;
-        UIManager.instance.pauseMenuScreen.gameObject.SetActive(pause);
+        _paused = !_paused;
+        GameState = _paused ? GameState.PAUSED : GameState.PLAYING;
+        UIManager.instance.uiState = _paused ? UIState.PAUSED : UIState.PLAYING;
+        UIManager.instance.pauseMenuScreen.gameObject.SetActive(_paused);
         yield return null;
     }
 
@@ -124,7 +125,6 @@ public class GameManager : MonoBehaviour
         inventoryFSM.SendEvent("UI CANCEL");
         GameState = GameState.LOADING;
         UIManager.instance.uiState = UIState.LOADING;
-        UIManager.instance.pauseMenuScreen.gameObject.SetActive(false);
         Console.WriteLine("[Game] Loading profile " + profileSlot + ": entering " + playerData.respawnScene + " at " + playerData.respawnMarkerName + ".");
 
         foreach (KeyValuePair<string, GameObject> scene in scenes)
@@ -142,8 +142,8 @@ public class GameManager : MonoBehaviour
         playerData.atBench = sits;
         hero.cState.nearBench = sits && bench != null;
         hero.acceptingInput = !sits;
-        GameState = GameState.PLAYING;
-        UIManager.instance.uiState = UIState.PLAYING;
+        GameState = _paused ? GameState.PAUSED : GameState.PLAYING;
+        UIManager.instance.uiState = _paused ? UIState.PAUSED : UIState.PLAYING;
     }
 }
 
