@@ -46,8 +46,9 @@ public sealed class Host
         {
             return;
         }
-        Console.WriteLine((words[0].StartsWith("#") ? "" : "> ") + line.Trim());
-        if (words[0].StartsWith("#"))
+        bool comment = words[0].StartsWith("#");
+        Console.WriteLine((comment ? "" : "> ") + line.Trim());
+        if (comment)
         {
             return;
         }
