@@ -187,13 +187,15 @@ namespace MapWarp
 
         /// <summary>
         /// Clears the press and drag state and restores the cursor. Resetting _cursorInitialized
-        /// makes the virtual cursor snap to the hardware mouse when the map next opens.
+        /// makes the virtual cursor snap to the hardware mouse, and resetting _wasMapActive makes
+        /// Update run its opening step again, when the map next opens.
         /// </summary>
         private void OnDisable()
         {
             _dragging = false;
             _pressedPin = null;
             _cursorInitialized = false;
+            _wasMapActive = false;
             RestoreCursorState();
             IsMapOpen = false;
         }
@@ -586,8 +588,8 @@ namespace MapWarp
         }
 
         /// <summary>
-        /// Returns the bench pin nearest the screen point among those closer than 34 pixels; a pin
-        /// exactly 34 pixels away is not picked, and on a tie the first pin found is kept.
+        /// Returns the active bench pin nearest the screen point among those closer than 34 pixels;
+        /// a pin exactly 34 pixels away is not picked, and on a tie the first pin found is kept.
         /// </summary>
         private MapPin FindBenchPin(Vector2 screen)
         {
@@ -601,6 +603,7 @@ namespace MapWarp
             foreach (MapPin pin in GetAllPins())
             {
                 if (pin == null ||
+                    !pin.gameObject.activeInHierarchy ||
                     !IsBenchPin(pin))
                 {
                     continue;
@@ -658,8 +661,8 @@ namespace MapWarp
             // Never call Resources.FindObjectsOfTypeAll every frame.
             if (_pinCache == null || Time.unscaledTime >= _nextPinCacheRefresh)
             {
-                // Passing true also includes inactive pins; IsBenchPin and DistanceToPin decide
-                // which of them are usable.
+                // Passing true also includes inactive pins; FindBenchPin skips them, and
+                // IsBenchPin and DistanceToPin decide which of the rest are usable.
                 MapPin[] local = _map != null
                     ? _map.GetComponentsInChildren<MapPin>(true)
                     : new MapPin[0];

@@ -108,6 +108,12 @@ namespace MapWarp.Tests
 
             game.Run("wait 5");
             Assert.DoesNotContain("地图界面：按住左键拖动，点击长椅图钉传送", game.Drawn);
+            // The map's object switched off as the inventory closes and on again as it opens.
+            game.World.Map.gameObject.SetActive(false);
+            game.Run("close");
+            game.World.Map.gameObject.SetActive(true);
+            game.Run("open");
+            Assert.Contains("地图界面：按住左键拖动，点击长椅图钉传送", game.Drawn);
             game.Run("close");
             Assert.Equal((false, CursorLockMode.Locked), (Cursor.visible, Cursor.lockState));
         }
@@ -124,6 +130,11 @@ namespace MapWarp.Tests
             game.Run("move 1495 705");
             Assert.Contains("MapWarpMapPinSelection", game.Drawn);
             Assert.Contains("此图钉未匹配到固定长椅", game.Drawn);
+
+            // A hidden pin is not picked.
+            game.Pin("Lake_09").gameObject.SetActive(false);
+            game.Run("move 1500 700");
+            Assert.DoesNotContain("MapWarpMapPinSelection", game.Drawn);
         }
 
         [Fact]
