@@ -10,8 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 using MapWarp.Data;
 using MapWarp.Warping;

@@ -13,7 +13,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using Newtonsoft.Json;
 using MapWarp.Data;
 namespace MapWarp
 {
