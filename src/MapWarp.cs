@@ -217,7 +217,7 @@ namespace MapWarp
             // gone, the reference is dropped and searching resumes.
             if (_attachedMap != null)
             {
-                if (_attachedMap != null && _attachedMap.gameObject != null
+                if (_attachedMap.gameObject != null
                     && _attachedMap.GetComponent<MapMouseDrag>() != null)
                 {
                     return;
