@@ -30,10 +30,13 @@ namespace MapWarp
         private const float ClickThresholdPixels = 6f;
         /// <summary>
         /// Multiplier on the raw Mouse X/Y axis values, used when the hardware mouse position is
-        /// still; an axis reading of 0.5 moves the virtual cursor 5 pixels. The same value is also
-        /// passed as the depth to ScreenToWorldPoint in ScreenToMapLocal.
+        /// still; an axis reading of 0.5 moves the virtual cursor 5 pixels.
         /// </summary>
         private const float CursorAxisSensitivity = 10f;
+        /// <summary>
+        /// Distance from the camera at which ScreenToMapLocal unprojects a screen point.
+        /// </summary>
+        private const float ScreenToWorldDepth = 10f;
         
         private GameMap _map;
         private InventoryMapManager _mapManager;
@@ -1782,7 +1785,7 @@ namespace MapWarp
                     ? (screen.y - mapRect.y) / mapRect.height * textureHeight
                     : screen.y;
                 Vector3 world = _targetCamera.ScreenToWorldPoint(
-                    new Vector3(u, v, MapMouseDrag.CursorAxisSensitivity));
+                    new Vector3(u, v, ScreenToWorldDepth));
                 Transform parent = _map.transform.parent;
                 return parent != null
                     ? parent.InverseTransformPoint(world)
@@ -1792,7 +1795,7 @@ namespace MapWarp
             // Without a bridge, the screen point is unprojected straight through ProjectionCamera
             // at the same depth.
             Vector3 fallbackWorld = ProjectionCamera.ScreenToWorldPoint(
-                new Vector3(screen.x, screen.y, MapMouseDrag.CursorAxisSensitivity));
+                new Vector3(screen.x, screen.y, ScreenToWorldDepth));
             Transform fallbackParent = _map.transform.parent;
             return fallbackParent != null
                 ? fallbackParent.InverseTransformPoint(fallbackWorld)
