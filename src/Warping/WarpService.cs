@@ -426,7 +426,7 @@ namespace MapWarp.Warping
         private static void LockWarp(float seconds)
         {
             _warpInFlight = true;
-            // A zero or negative duration locks with no timeout; the shown calls always pass 10 or
+            // A zero or negative duration locks with no timeout; the calls here always pass 10 or
             // 12.
             _warpLockUntil = seconds <= 0f ? float.MaxValue : Time.realtimeSinceStartup + seconds;
         }
